@@ -1,0 +1,101 @@
+using System;
+using System.Web;
+using System.Xml.Linq;
+using System.Threading;
+using IntermediaSoftware;
+
+namespace LyricsFlyPlugin {
+  public static class LyricsFlyConsts {
+    public const string downloadURL = "http://api.lyricsfly.com/api/api.php?i={0}&a={1}&t={2}";
+    public const string uid = "YOUR_LYRICSFLY_USER_ID";
+  }
+
+  public class HeliumMusicManagerPlugin : IIntermediaPluginInterface, IIntermediaLyricsInformationEx {
+    public string PluginName() {
+      return "LyricsFly Plug-in";
+    }
+
+    public string PluginVersion() {
+      return "1.0.0.0";
+    }
+
+    public IntermediaPluginType InternalPluginType() {
+      return IntermediaPluginType.ENLyricsSearch;
+    }
+
+    // modifies a string for sending via URL
+    private string strRepl(string inputString) {
+      if (inputString == null) return "%";
+      string ret = inputString.ToLower();
+
+      // "+" is not in the later replacement list, so the spaces converted here survive.
+      ret = ret.Replace(" ", "+");
+
+      ret = ret.Replace("'", "%");
+      ret = ret.Replace("$", "%");
+      ret = ret.Replace("^", "%");
+      ret = ret.Replace("*", "%");
+
+      ret = ret.Replace("=", "%");
+
+      ret = ret.Replace(":", "%");
+      ret = ret.Replace(";", "%");
+      ret = ret.Replace(",", "%");
+      ret = ret.Replace("|", "%");
+      ret = ret.Replace("#", "%");
+      ret = ret.Replace("@", "%");
+      ret = ret.Replace("}", "%");
+      ret = ret.Replace("{", "%");
+      ret = ret.Replace("]", "%");
+      ret = ret.Replace("[", "%");
+      ret = ret.Replace("!", "%");
+      ret = ret.Replace(".", "%");
+      ret = ret.Replace("-", "%");
+      ret = ret.Replace("_", "%");
+
+      ret = ret.Replace("\\", "%");
+      return ret + "%";
+    }
+
+    public string GetLyricsSearch(string title, string artist, int page) {
+      string safeArtist = HttpUtility.HtmlEncode(strRepl(artist.ToLower()));
+      string safeTitle = HttpUtility.HtmlEncode(strRepl(title.ToLower()));
+      // The arguments follow the placeholder order in downloadURL: user id, then artist, then
+      // title.
+      string s = string.Format(LyricsFlyConsts.downloadURL, LyricsFlyConsts.uid, safeArtist, safeTitle);
+      XDocument doc = XDocument.Load(s);
+
+      string lyrics = string.Empty;
+      // Only the first "sg" element is read, so at most one result is returned.
+      if (doc.Element("start").Element("sg").Element("tx") != null)
+        lyrics = doc.Element("start").Element("sg").Element("tx").Value;
+
+      // This pauses half a second on every call, including when no lyrics were found.
+      Thread.Sleep(500);
+
+      IntermediaPluginResult result = new IntermediaPluginResult();
+
+      // Return empty if nothing found
+      if (lyrics == string.Empty)
+        return result.toXML();
+
+      SearchResultItem item = new SearchResultItem();
+      item.Title = string.Format("{0} - {1}", artist, title);
+      // Use the URL as the item ID
+      item.ID = s;
+      // Collapse "[br]" plus newline first so each break becomes one newline, not two: "a[br]\nb"
+      // gives "a\nb".
+      lyrics = lyrics.Replace("[br]\n", "[br]");
+      lyrics = lyrics.Replace("[br]", "\n");
+      item.Data = lyrics;
+      result.SearchResults.ResultList.Add(item);
+
+      return result.toXML();
+    }
+
+    // Return empty result as lyrics are already given in the search request
+    public String GetLyricsResult(string itemID, string data) {
+      return new IntermediaEmptyPluginResult().toXML();
+    }
+  }
+}
