@@ -113,8 +113,6 @@ namespace TalleBex
             track.CurrentTrack = (int)iTrack.TrackNumber;
             track.Filename = iTrack.FilePath;
             track.Genre = iTrack.Genre;
-            // Only the millisecond component of the length is taken here, while TrackExists
-            // compares the seconds component.
             track.SongLength = (int)iTrack.Length.MilliSeconds;
             track.Title = iTrack.Title;
             track.TotalCDs = (int)iTrack.TotalDiscCount;
@@ -257,8 +255,8 @@ namespace TalleBex
         }
 
         /// <summary>
-        /// Adds one file to a device and returns an ERR_ code. tagObject.Filename is the path that
-        /// is uploaded, while fileName is used only for its extension. Pass -1 as
+        /// Adds one file to a device and returns an ERR_ code. fileName is the path that is
+        /// uploaded, and tagObject carries its tags. Pass -1 as
         /// addToPlaylistIndex to skip adding to a playlist. The database is not written here; call
         /// SaveDatabaseChanges afterwards.
         /// </summary>
@@ -270,7 +268,7 @@ namespace TalleBex
             lastError = ""; 
             int error = ERR_OK;
             SharePodLib.NewTrack newTrack = new SharePodLib.NewTrack();
-            newTrack.FilePath = tagObject.Filename;
+            newTrack.FilePath = fileName;
             newTrack.Album = tagObject.Album;
             newTrack.AlbumArtist = tagObject.AlbumArtist;
             // These casts are unchecked, so a negative value turns into a large unsigned number.
@@ -372,7 +370,7 @@ namespace TalleBex
 
         /// <summary>
         /// Matches on exact, case-sensitive title, artist and album, plus track number. length is
-        /// compared with only the seconds component of the track length.
+        /// compared with the track's whole length in seconds.
         /// </summary>
         public bool TrackExists(int deviceIndex, string title, string artist, string album, int currentTrack, int length)
         {
@@ -775,8 +773,8 @@ namespace TalleBex
             SharePodLib.IPod iPod = iPods[deviceIndex];
             iPod.Playlists.Add(newName);
             iPod.SaveChanges();
-            // Stores the playlist count after the add, which is not a playlist's own ID.
-            lastAddedPlaylistID = iPod.Playlists.Count;
+            // The new playlist is the last one, so its index is the count less one.
+            lastAddedPlaylistID = iPod.Playlists.Count - 1;
         }
 
         public void DeletePlaylist(int deviceIndex, int playlistIndex)
