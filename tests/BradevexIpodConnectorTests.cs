@@ -1,8 +1,9 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using SharePodLib;
 using TalleBex;
@@ -12,13 +13,14 @@ namespace Tests
 {
     /// <summary>
     /// Each test copies the sample device into a folder of its own and points the device setting
-    /// at it; the tests stay in this one class so that no two share the setting at once.
+    /// at it; the tests stay in this one class so that no two share the setting at once. Every
+    /// connector hooks the static device events, so each gets a notification object.
     /// </summary>
     public class BradevexIpodConnectorTests : IDisposable, IBradevexIPodNotificationObject
     {
         private readonly string devices = Directory.CreateTempSubdirectory().FullName;
         private readonly string device;
-        private readonly List<string> notices = new List<string>();
+        private readonly ConcurrentQueue<string> notices = new ConcurrentQueue<string>();
 
         public BradevexIpodConnectorTests()
         {
@@ -31,10 +33,9 @@ namespace Tests
             Directory.Delete(devices, true);
         }
 
-        public void NotifyClient(IBradevexIPDataNotification notification, string data)
+        void IBradevexIPodNotificationObject.NotifyClient(IBradevexIPDataNotification notification, string data)
         {
-            lock (notices)
-                notices.Add(notification + " " + data);
+            notices.Enqueue(notification + " " + data);
         }
 
         private string AddDevice(string name)
@@ -102,8 +103,24 @@ namespace Tests
         public void LicenceCheckStaysInForce()
         {
             IBradevexIpodConnector connector = new BradevexIpodConnector();
+            connector.SetNotificationObject(this);
             connector.InitControl("Some Name", "SOME-KEY");
             Assert.Equal(0, connector.NumberOfConnectedDevices());
+        }
+
+        [Fact]
+        public void DeviceArrivalAndRemovalReachTheHost()
+        {
+            IBradevexIpodConnector connector = Connect();
+            connector.SetOwnerWindowHandle();
+            string second = AddDevice("SecondIPod");
+            Assert.True(SpinWait.SpinUntil(() => notices.Contains("IPOD_CONNECTED " + second), 5000));
+            Directory.Delete(second, true);
+            Assert.True(SpinWait.SpinUntil(() => notices.Contains("IPOD_DISCONNECTED " + second), 5000));
+            connector.RemoveListeners();
+            AddDevice("ThirdIPod");
+            Thread.Sleep(1000);
+            Assert.Equal(2, notices.Count);
         }
 
         [Fact]
