@@ -29,7 +29,12 @@ namespace SharePodLib
         public IPodFileSystem FileSystem { get; private set; }
         public bool IsWritable => DeviceInfo.IsWritable;
         public int DatabaseVersion => DeviceInfo.DatabaseVersion;
-        private string ITunesFolder => Path.Combine(FileSystem.DriveLetter, "iPod_Control", "iTunes");
+        private string ITunesFolder => ITunesFolderOf(FileSystem.DriveLetter);
+
+        private static string ITunesFolderOf(string driveLetter)
+        {
+            return Path.Combine(driveLetter, "iPod_Control", "iTunes");
+        }
 
         public static List<IPod> GetAllConnectedIPods(IPodLoadAction loadAction)
         {
@@ -50,7 +55,7 @@ namespace SharePodLib
         internal static IPod Load(string driveLetter)
         {
             IPod iPod;
-            using (FileStream stream = File.OpenRead(Path.Combine(driveLetter, "iPod_Control", "iTunes", "iTunesDB.xml")))
+            using (FileStream stream = File.OpenRead(Path.Combine(ITunesFolderOf(driveLetter), "iTunesDB.xml")))
                 iPod = (IPod)serializer.Deserialize(stream);
             iPod.FileSystem = new IPodFileSystem(iPod, driveLetter);
             iPod.Tracks.iPod = iPod;
