@@ -13,7 +13,8 @@ using System.Xml.Linq;
 namespace LyricsFlyApi {
   public static class Program {
     public static void Main(string[] args) {
-      string[] songs = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "lyrics.txt")).Replace("\r", "").Split("\n\n");
+      string[][] songs = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "lyrics.txt")).Replace("\r", "").Split("\n\n")
+        .Select(s => s.Trim('\n').Split('\n')).ToArray();
       HttpListener listener = new HttpListener();
       listener.Prefixes.Add(string.Format("http://+:{0}/", args[0]));
       listener.Start();
@@ -22,8 +23,7 @@ namespace LyricsFlyApi {
         HttpListenerContext context = listener.GetContext();
         string artist = context.Request.QueryString["a"] ?? "";
         string title = context.Request.QueryString["t"] ?? "";
-        string[] song = songs.Select(s => s.Trim('\n').Split('\n'))
-          .FirstOrDefault(s => Matches(artist + "|" + title, s[0]));
+        string[] song = songs.FirstOrDefault(s => Matches(artist + "|" + title, s[0]));
         XElement sg = new XElement("sg");
         if (song != null)
           sg.Add(new XElement("tx", string.Concat(song.Skip(1).Select(line => line + "[br]\n"))));
