@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -23,13 +25,13 @@ namespace Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
             new Thread(() => LyricsFlyApi.Program.Main(new[] { port.ToString() })) { IsBackground = true }.Start();
             HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
-            SpinWait.SpinUntil(() =>
-            {
-                try { new TcpClient("127.0.0.1", port).Dispose(); return true; }
-                catch (SocketException) { return false; }
-            }, 10000);
+            // The stand-in says so once HttpListener.Start has returned; a connection that comes
+            // while Start runs can crash the listener. Console.Out writes under a lock on itself.
+            SpinWait.SpinUntil(() => { lock (Console.Out) return output.ToString().Contains("listening"); }, 10000);
         }
     }
 
@@ -56,8 +58,10 @@ namespace Tests
         {
             XElement item = Items(plugin.GetLyricsSearch("Lost in the Heap", "Null Pointer", 1)).Single();
             Assert.Equal("Null Pointer - Lost in the Heap", (string)item.Element("title"));
-            Assert.Equal("http://api.lyricsfly.com/api/api.php?i=YOUR_LYRICSFLY_USER_ID&a=null+pointer%&t=lost+in+the+heap%", (string)item.Element("id"));
+            Assert.Equal("http://api.lyricsfly.com/api/api.php?i=YOUR_LYRICSFLY_USER_ID&a=null+pointer%25&t=lost+in+the+heap%25", (string)item.Element("id"));
             Assert.Equal("Searching for a reference\nFound only empty space\nCollected by the morning\n", (string)item.Element("data"));
+            // A track with no artist searches by its title alone.
+            Assert.Equal(" - Lost in the Heap", (string)Items(plugin.GetLyricsSearch("Lost in the Heap", null, 1)).Single().Element("title"));
         }
 
         [Fact]
@@ -65,6 +69,8 @@ namespace Tests
         {
             XElement item = Items(plugin.GetLyricsSearch("Don't Stop the Build", "The Placeholders", 1)).Single();
             Assert.StartsWith("Compile the night away\n", (string)item.Element("data"));
+            item = Items(plugin.GetLyricsSearch("Café Noir", "Salt & Pepper Crew", 1)).Single();
+            Assert.StartsWith("Two sugars in the dark\n", (string)item.Element("data"));
         }
 
         [Fact]

@@ -58,8 +58,9 @@ namespace LyricsFlyPlugin {
     }
 
     public string GetLyricsSearch(string title, string artist, int page) {
-      string safeArtist = HttpUtility.HtmlEncode(strRepl(artist.ToLower()));
-      string safeTitle = HttpUtility.HtmlEncode(strRepl(title.ToLower()));
+      // UrlEncode writes the "+" that strRepl puts for a space as "%2b", so it is put back.
+      string safeArtist = HttpUtility.UrlEncode(strRepl(artist?.ToLower())).Replace("%2b", "+");
+      string safeTitle = HttpUtility.UrlEncode(strRepl(title?.ToLower())).Replace("%2b", "+");
       // The arguments follow the placeholder order in downloadURL: user id, then artist, then
       // title.
       string s = string.Format(LyricsFlyConsts.downloadURL, LyricsFlyConsts.uid, safeArtist, safeTitle);
@@ -67,7 +68,7 @@ namespace LyricsFlyPlugin {
 
       string lyrics = string.Empty;
       // Only the first "sg" element is read, so at most one result is returned.
-      if (doc.Element("start").Element("sg").Element("tx") != null)
+      if (doc.Element("start").Element("sg")?.Element("tx") != null)
         lyrics = doc.Element("start").Element("sg").Element("tx").Value;
 
       // This pauses half a second on every call, including when no lyrics were found.

@@ -1,6 +1,7 @@
 // Stand-in for the LyricsFly web API (api.lyricsfly.com is not reachable here). Start it with a
 // port; it answers GET /api/api.php?i=…&a=…&t=…, also when it is used as an HTTP proxy, from the
-// songs in lyrics.txt beside it ("artist|title", then the song's lines, then a blank line).
+// songs in lyrics.txt beside it ("artist|title", then the song's lines, then a blank line); a
+// song that is not there gives <start/> with no sg element.
 // % in a query matches any run of characters, case is ignored, and the user id i is not checked.
 using System;
 using System.IO;
@@ -24,10 +25,10 @@ namespace LyricsFlyApi {
         string artist = context.Request.QueryString["a"] ?? "";
         string title = context.Request.QueryString["t"] ?? "";
         string[] song = songs.FirstOrDefault(s => Matches(artist + "|" + title, s[0]));
-        XElement sg = new XElement("sg");
+        XElement start = new XElement("start");
         if (song != null)
-          sg.Add(new XElement("tx", string.Concat(song.Skip(1).Select(line => line + "[br]\n"))));
-        byte[] body = Encoding.UTF8.GetBytes(new XElement("start", sg).ToString());
+          start.Add(new XElement("sg", new XElement("tx", string.Concat(song.Skip(1).Select(line => line + "[br]\n")))));
+        byte[] body = Encoding.UTF8.GetBytes(start.ToString());
         context.Response.StatusCode = context.Request.Url.AbsolutePath == "/api/api.php" ? 200 : 404;
         context.Response.ContentType = "text/xml; charset=utf-8";
         context.Response.OutputStream.Write(body, 0, body.Length);
