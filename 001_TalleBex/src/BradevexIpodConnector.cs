@@ -70,8 +70,8 @@ namespace TalleBex
                     deviceOTGPlaylists.Add(deviceOtg);
                 }
                 // Handlers are hooked only after the initial scan succeeds. They forward events
-                // through internalNotificationObject, which must be set with SetNotificationObject
-                // first.
+                // through internalNotificationObject, and drop them until SetNotificationObject
+                // sets it.
                 SharePodLib.Device.IPodConnected += new SharePodLib.Device.IPodConnectedHandler(Device_IPodConnected);
                 SharePodLib.Device.IPodDisconnected += new SharePodLib.Device.IPodDisconnectedHandler(Device_IPodDisconnected);
             }
@@ -87,12 +87,12 @@ namespace TalleBex
         /// </summary>
         public void Device_IPodConnected(SharePodLib.IPod iPod)
         {
-            internalNotificationObject.NotifyClient(IBradevexIPDataNotification.IPOD_CONNECTED, iPod.FileSystem.DriveLetter);
+            internalNotificationObject?.NotifyClient(IBradevexIPDataNotification.IPOD_CONNECTED, iPod.FileSystem.DriveLetter);
         }
 
         public void Device_IPodDisconnected(string driveLetter)
         {
-            internalNotificationObject.NotifyClient(IBradevexIPDataNotification.IPOD_DISCONNECTED, driveLetter);
+            internalNotificationObject?.NotifyClient(IBradevexIPDataNotification.IPOD_DISCONNECTED, driveLetter);
         }
 
         /// <summary>
@@ -402,7 +402,7 @@ namespace TalleBex
         }
 
         /// <summary>
-        /// Save failures are swallowed, so callers get no signal that the write failed.
+        /// A save failure is kept in LastError.
         /// </summary>
         public void SaveDatabaseChanges(int deviceIndex)// on specific iPod
         {
@@ -413,8 +413,9 @@ namespace TalleBex
             {
                 iPod.SaveChanges();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                lastError = e.Message;
             }
         }
 
@@ -502,6 +503,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
+                lastError = e.Message;
                 Console.WriteLine(e.Message);
             }
             // Runs after the catch, so the lock is released even when removal or saving fails. An
@@ -592,6 +594,8 @@ namespace TalleBex
         public void RemoveListeners()
         {
             SharePodLib.Device.StopListeningForDeviceChanges();
+            SharePodLib.Device.IPodConnected -= Device_IPodConnected;
+            SharePodLib.Device.IPodDisconnected -= Device_IPodDisconnected;
         }
 
         /// <summary>
@@ -645,6 +649,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
+                lastError = e.Message;
                 Console.WriteLine(e.Message);
             }
             // Runs even if the loop failed, copying whatever was collected by then.
@@ -762,6 +767,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
+                lastError = e.Message;
                 Console.WriteLine(e.Message);
             }
         }
@@ -836,6 +842,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
+                lastError = e.Message;
                 Console.WriteLine(e.Message);
             }
             iPod.ReleaseLock();
@@ -876,6 +883,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
+                lastError = e.Message;
                 Console.WriteLine(e.Message);
             }
         }
@@ -926,6 +934,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
+                lastError = e.Message;
                 Console.WriteLine(e.Message);
             }
         }
@@ -1084,12 +1093,12 @@ namespace TalleBex
         public void AddArtFromXMLFile(int deviceIndex, string fileName)
         {
             SharePodLib.IPod iPod = iPods[deviceIndex];
-            // Indexing the first track throws if the device has no tracks.
-            SharePodLib.Parsers.iTunesDB.Track iTrack = iPod.Tracks[0];
             try
             {
+                // Indexing the first track throws into the catch below if the device has no tracks.
+                SharePodLib.Parsers.iTunesDB.Track iTrack = iPod.Tracks[0];
                 int trackID=-1;
-                System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(fileName);
+                using System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(fileName);
                 reader.XmlResolver = null;
                 while (reader.Read())
                 {
