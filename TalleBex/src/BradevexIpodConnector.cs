@@ -251,7 +251,7 @@ namespace TalleBex
         {
             if (value <= 0)
                 return null;
-            return new int?(value);
+            return value;
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace TalleBex
             for (int i=0;i<iPod.Tracks.Count;i++)
             {
                 SharePodLib.Parsers.iTunesDB.Track track = iPod.Tracks[i];
-                ret = ret.AppendLine(String.Format("{0} {1} {2} {3} {4}", track.FilePath, track.Artist, track.Album, track.Title, track.FileSize));
+                ret.AppendLine(String.Format("{0} {1} {2} {3} {4}", track.FilePath, track.Artist, track.Album, track.Title, track.FileSize));
             }
             return ret.ToString();
         }
@@ -478,11 +478,11 @@ namespace TalleBex
                 switch (xmlReader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
-                        if (xmlReader.Name.ToString()=="track")
+                        if (xmlReader.Name=="track")
                         {		
                             if (xmlReader.AttributeCount>0)// there should only be 1
                             {
-                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0).ToString()));
+                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0)));
                             }
                         }
                         break;
@@ -578,16 +578,14 @@ namespace TalleBex
 		/// </summary>
 		public void SetOwnerWindowHandle()
 		{
-			IntPtr hWnd=new System.IntPtr(0);
-
 			string windowClass = "THeliumMainForm";
-			hWnd = FindWindow(windowClass, null);
+			IntPtr hWnd = FindWindow(windowClass, null);
             SharePodLib.Device.ListenForDeviceChanges(hWnd);
         }
 
-        public void SetNotificationObject(IBradevexIPodNotificationObject notificationObbject)
+        public void SetNotificationObject(IBradevexIPodNotificationObject notificationObject)
         {
-            internalNotificationObject = notificationObbject;
+            internalNotificationObject = notificationObject;
         }
 
 
@@ -620,11 +618,11 @@ namespace TalleBex
                 switch (xmlReader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
-                        if (xmlReader.Name.ToString() == "track")
+                        if (xmlReader.Name == "track")
                         {
                             if (xmlReader.AttributeCount > 0)// there should only be 1
                             {
-                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0).ToString()));
+                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0)));
                             }
                         }
                         break;
@@ -745,12 +743,12 @@ namespace TalleBex
                 switch (xmlReader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
-                        if (xmlReader.Name.ToString() == "track")
+                        if (xmlReader.Name == "track")
                         {
                             if (xmlReader.AttributeCount > 0)
                             {
-                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0).ToString()));
-                                trackPositions.Add(int.Parse(xmlReader.GetAttribute(1).ToString()));
+                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0)));
+                                trackPositions.Add(int.Parse(xmlReader.GetAttribute(1)));
                             }
                         }
                         break;
@@ -818,11 +816,11 @@ namespace TalleBex
                 switch (xmlReader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
-                        if (xmlReader.Name.ToString() == "track")
+                        if (xmlReader.Name == "track")
                         {
                             if (xmlReader.AttributeCount > 0)// there should only be 1
                             {
-                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0).ToString()));
+                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0)));
                             }
                         }
                         break;
@@ -862,11 +860,11 @@ namespace TalleBex
                 switch (xmlReader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
-                        if (xmlReader.Name.ToString() == "track")
+                        if (xmlReader.Name == "track")
                         {
                             if (xmlReader.AttributeCount > 0)// there should only be 1
                             {
-                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0).ToString()));
+                                trackIDs.Add(int.Parse(xmlReader.GetAttribute(0)));
                             }
                         }
                         break;
@@ -1046,11 +1044,11 @@ namespace TalleBex
                 switch (xmlReader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
-                        if (xmlReader.Name.ToString() == "playlist")
+                        if (xmlReader.Name == "playlist")
                         {
                             if (xmlReader.AttributeCount > 0)
                             {
-                                playlistNames.Add(xmlReader.GetAttribute(0).ToString());
+                                playlistNames.Add(xmlReader.GetAttribute(0));
                             }
                         }
                         break;
@@ -1098,7 +1096,7 @@ namespace TalleBex
                 // Indexing the first track throws into the catch below if the device has no tracks.
                 SharePodLib.Parsers.iTunesDB.Track iTrack = iPod.Tracks[0];
                 int trackID=-1;
-                using System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(fileName);
+                using XmlTextReader reader = new XmlTextReader(fileName);
                 reader.XmlResolver = null;
                 while (reader.Read())
                 {
@@ -1113,9 +1111,9 @@ namespace TalleBex
                         case XmlNodeType.Text:
                             if (trackID != -1)
                             {
-                                SharePodLib.Parsers.iTunesDB.Track track2 = iPod.Tracks.FindById(trackID);
-                                if (track2!=null)
-                                    track2.SetArtwork(reader.Value);
+                                SharePodLib.Parsers.iTunesDB.Track track = iPod.Tracks.FindById(trackID);
+                                if (track!=null)
+                                    track.SetArtwork(reader.Value);
                             }
                             break;
                     }
@@ -1124,7 +1122,7 @@ namespace TalleBex
             }
             catch (Exception e)
             {
-                System.Console.WriteLine(e.Message);
+                Console.WriteLine(e.Message);
             }
 
         }

@@ -30,7 +30,7 @@ namespace TalleBex
         void AddArtFromLink(int deviceIndex, int artID, int trackID);
         void EjectDevice(int deviceIndex);
         void SetOwnerWindowHandle();
-        void SetNotificationObject(IBradevexIPodNotificationObject notificationObbject);
+        void SetNotificationObject(IBradevexIPodNotificationObject notificationObject);
         void RemoveListeners();
         void CopyTracksFromDevice(int deviceIndex, string xmlListOfTracks, string destinationDir);
         int PlaylistsCount(int deviceIndex);
