@@ -63,8 +63,8 @@ namespace LyricsFlyPlugin {
       string safeTitle = HttpUtility.UrlEncode(strRepl(title?.ToLower())).Replace("%2b", "+");
       // The arguments follow the placeholder order in downloadURL: user id, then artist, then
       // title.
-      string s = string.Format(LyricsFlyConsts.downloadURL, LyricsFlyConsts.uid, safeArtist, safeTitle);
-      XDocument doc = XDocument.Load(s);
+      string url = string.Format(LyricsFlyConsts.downloadURL, LyricsFlyConsts.uid, safeArtist, safeTitle);
+      XDocument doc = XDocument.Load(url);
 
       string lyrics = string.Empty;
       // Only the first "sg" element is read, so at most one result is returned.
@@ -83,7 +83,7 @@ namespace LyricsFlyPlugin {
       SearchResultItem item = new SearchResultItem();
       item.Title = string.Format("{0} - {1}", artist, title);
       // Use the URL as the item ID
-      item.ID = s;
+      item.ID = url;
       // Collapse "[br]" plus newline first so each break becomes one newline, not two: "a[br]\nb"
       // gives "a\nb".
       lyrics = lyrics.Replace("[br]\n", "[br]");
